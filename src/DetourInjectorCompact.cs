@@ -5,7 +5,6 @@ namespace StuffFilter {
 	using Verse;
 	using UnityEngine;
 	using RimWorld;
-	using RimWorld.Planet;
 
 	/// <summary>
 	/// Detours are installed from a queued long event rather than directly in the static
