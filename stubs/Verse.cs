@@ -262,8 +262,8 @@ namespace Verse {
 			if (Scribe.mode == LoadSaveMode.Saving && defs != null) {
 				Scribe.node.Add(new XElement(label, defs.Select(d => new XElement("li", ((Def)(object)d).defName))));
 			}
-			XElement e = Scribe.node.Element(label);
-			if (Scribe.mode != LoadSaveMode.LoadingVars || e == null) { return null; }
+			XElement e = Scribe.mode == LoadSaveMode.LoadingVars ? Scribe.node.Element(label) : null;
+			if (e == null) { return null; }
 			var getNamed = typeof(DefDatabase<>).MakeGenericType(typeof(T)).GetMethod("GetNamed");
 			return e.Elements("li").Select(li => (T)getNamed.Invoke(null, new object[] { li.Value })).ToList();
 		}

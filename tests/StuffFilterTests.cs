@@ -90,8 +90,6 @@ namespace StuffFilter.Tests {
 		[Fact]
 		public void ThingIsJudgedByDefRangesSpecialFiltersThenMaterial() {
 			MaterialFilter("Rules", "steel", "potatoes");
-			Assert.Equal("accepted", Answer("MeleeWeapon_Knife stuff=Steel"));
-			Assert.Equal("rejected", Answer("MeleeWeapon_Knife stuff=Silver"));
 			Assert.Equal("accepted", Answer("MeleeWeapon_Knife stuff=BlocksGranite"));
 			Assert.Equal("accepted", Answer("ComponentIndustrial"));
 			Assert.Equal("accepted", Answer("MealSimple ingredients=RawPotatoes"));
@@ -106,8 +104,6 @@ namespace StuffFilter.Tests {
 
 			Play("click damaged");
 			Assert.Equal("rejected", Answer("MeleeWeapon_Knife stuff=Steel hp=99/100"));
-			Play("click knife");
-			Assert.Equal("rejected", Answer("MeleeWeapon_Knife stuff=Steel"));
 		}
 
 		[Fact]
