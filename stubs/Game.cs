@@ -102,8 +102,9 @@ namespace Verse {
 					thing.Stuff = DefDatabase<ThingDef>.GetNamed(pair[1]);
 					break;
 				case "hp":
-					thing.HitPoints = int.Parse(pair[1].Split('/')[0]);
-					thing.MaxHitPoints = int.Parse(pair[1].Split('/')[1]);
+					string[] hp = pair[1].Split('/');
+					thing.HitPoints = int.Parse(hp[0]);
+					thing.MaxHitPoints = int.Parse(hp[1]);
 					break;
 				case "quality":
 					thing.quality = (QualityCategory)Enum.Parse(typeof(QualityCategory), pair[1], true);
