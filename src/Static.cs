@@ -121,14 +121,16 @@ namespace StuffFilter {
 		/// <summary>
 		/// Rebuilds one client's entries: first removes it everywhere, then re-adds and strips it
 		/// again, so it ends up listed only under the defs its server allows. Allowed defs outside
-		/// the table make the indexer throw.
+		/// the table are skipped.
 		/// </summary>
 		static void InitHashedLookup(ThingFilter client, ThingFilter server) {
 			InitHashedLookup(client, true);
 			InitHashedLookup(client, false);
 			foreach (var thdef in server.AllowedThingDefs) {
 				// currently we are doing reverse stuff
-				hashedDefLookup[thdef].Remove(client); // we disallow it
+				if (hashedDefLookup.ContainsKey(thdef)) {
+					hashedDefLookup[thdef].Remove(client); // we disallow it
+				}
 			}
 		}
 

@@ -113,12 +113,17 @@ namespace StuffFilter.Tests {
 			Play("zone Plain");
 			string file = Path.GetTempFileName();
 			ThingFilter saved = Game.zones["Saved"];
-			Play("save " + file, "load " + file);
+			Play("save " + file);
+			string text = File.ReadAllText(file);
+			int material = text.IndexOf("<li>", text.IndexOf("<extraStuffFiltration>", text.IndexOf("<Saved>")));
+			File.WriteAllText(file, text.Insert(material, "<li>BlocksGranite</li>"));
+			Play("load " + file);
 
 			Assert.NotSame(saved, Game.zones["Saved"]);
 			Assert.Contains("<Material filter: on>", Play("zone Saved"));
 			Assert.Equal("accepted", Answer("MeleeWeapon_Knife stuff=Steel"));
 			Assert.Equal("rejected", Answer("MeleeWeapon_Knife stuff=WoodLog"));
+			Assert.Equal("accepted", Answer("MeleeWeapon_Knife stuff=BlocksGranite"));
 			Assert.Equal("rejected", Answer("MeleeWeapon_Knife stuff=Steel hp=40/100"));
 			Assert.Contains("<Material filter: off>", Play("zone Plain"));
 		}
