@@ -68,7 +68,7 @@ namespace StuffFilter {
 			Rect rect = new Rect(0f, TopAreaHeight, inRect.width, inRect.height - 70f);
 			// Passing false hides the extra button, so the editor cannot open another copy of
 			// itself from inside.
-			FilterTabMethods.DoThingFilterConfigWindowInternal(rect, ref this.scrollPosition, this.subFilter, Static.ResourceFilterPrompt, 1, Static.HiddenDefPrompt, null, Static.SmallVolumePrompt, false);
+			FilterTabMethods.DoThingFilterConfigWindowInternal(rect, ref this.scrollPosition, this.subFilter, Static.ResourceParentFilter, 1, Static.HiddenDefs, null, Static.SmallVolumeDefs, false);
 
 			Rect bottomLeft = new Rect(0f, rect.yMax + 5f, inRect.width - 30f - 3f, 30f);
 			if (Widgets.ButtonText(bottomLeft, "Save".Translate(), true, false, true)) {

@@ -21,11 +21,11 @@ namespace StuffFilter {
 		static Dictionary<ThingDef, List<ThingFilter>> hashedDefLookup;
 		static List<ThingDef> listedDef;
 
-		public static ThingFilter ResourceFilterPrompt;
+		public static ThingFilter ResourceParentFilter;
 		static TreeNode_ThingCategory ResourceCategoryNode;
 
-		public static List<ThingDef> SmallVolumePrompt;
-		public static HashSet<ThingDef> HiddenDefPrompt;
+		public static List<ThingDef> SmallVolumeDefs;
+		public static HashSet<ThingDef> HiddenDefs;
 
 		static ThingFilter clipboard = null;
 
@@ -44,15 +44,15 @@ namespace StuffFilter {
 			var catRawFood = DefDatabase<ThingCategoryDef>.GetNamed("FoodRaw");
 
 			ResourceCategoryNode = ThingCategoryNodeDatabase.RootNode;
-			ResourceFilterPrompt = new ThingFilter();
-			ResourceFilterPrompt.DisplayRootCategory = ResourceCategoryNode;
-			ResourceFilterPrompt.allowedHitPointsConfigurable = false;
-			ResourceFilterPrompt.allowedQualitiesConfigurable = false;
-			ResourceFilterPrompt.SetDisallowAll(null, null);
-			ResourceFilterPrompt.SetAllow(ThingCategoryDefOf.ResourcesRaw, true, null, null);
-			ResourceFilterPrompt.SetAllow(catTextile, true, null, null);
-			ResourceFilterPrompt.SetAllow(catRawFood, true, null, null);
-			SmallVolumePrompt = DefDatabase<ThingDef>.AllDefs.Where(x => x.smallVolume).ToList();
+			ResourceParentFilter = new ThingFilter();
+			ResourceParentFilter.DisplayRootCategory = ResourceCategoryNode;
+			ResourceParentFilter.allowedHitPointsConfigurable = false;
+			ResourceParentFilter.allowedQualitiesConfigurable = false;
+			ResourceParentFilter.SetDisallowAll(null, null);
+			ResourceParentFilter.SetAllow(ThingCategoryDefOf.ResourcesRaw, true, null, null);
+			ResourceParentFilter.SetAllow(catTextile, true, null, null);
+			ResourceParentFilter.SetAllow(catRawFood, true, null, null);
+			SmallVolumeDefs = DefDatabase<ThingDef>.AllDefs.Where(x => x.smallVolume).ToList();
 			// additional def filter
 			listedDef = DefDatabase<ThingDef>.AllDefs
 				.Where(x => x.IsWithinCategory(ThingCategoryDefOf.ResourcesRaw))
@@ -66,7 +66,7 @@ namespace StuffFilter {
 				hashedDefLookup.Add(listedDef[i], new List<ThingFilter>(8));
 			}
 			// Everything outside the three material categories is hidden in the editor.
-			HiddenDefPrompt = new HashSet<ThingDef>(DefDatabase<ThingDef>.AllDefsListForReading.Where(x => !listedDef.Contains(x)));
+			HiddenDefs = new HashSet<ThingDef>(DefDatabase<ThingDef>.AllDefsListForReading.Where(x => !listedDef.Contains(x)));
 
 		}
 
