@@ -46,10 +46,10 @@ namespace StuffFilter {
 			DoDetour(src, dest);
 
 			// ThingFilter::ExposeData
-			src = (MethodInfo)typeof(ThingFilter).GetMethod("ExposeData", intern);
+			src = typeof(ThingFilter).GetMethod("ExposeData", intern);
 			// ExposeData is looked up with instance flags only; the replacement lives in a static
 			// class and is found with the wider flag set.
-			dest = (MethodInfo)typeof(FilterTabMethods).GetMethod("ExposeData", extern_);
+			dest = typeof(FilterTabMethods).GetMethod("ExposeData", extern_);
 			DoDetour(src, dest);
 
 			// ThingFilter::Allows

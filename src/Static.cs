@@ -189,12 +189,12 @@ namespace StuffFilter {
 		public static bool Allows(ThingFilter filter, Thing thing) {
 			// Cached in a static field so IngredientAllows can read it; this assumes calls never
 			// overlap.
-			compcache = thing.TryGetComp<RimWorld.CompIngredients>();
+			compcache = thing.TryGetComp<CompIngredients>();
 			if (compcache == null) {
-				return (object)thing.Stuff == null || !Static.hashedDefLookup.ContainsKey(thing.Stuff)
-						|| !Static.hashedDefLookup[thing.Stuff].Contains(filter);
+				return thing.Stuff == null || !hashedDefLookup.ContainsKey(thing.Stuff)
+						|| !hashedDefLookup[thing.Stuff].Contains(filter);
 			} else {
-				return Static.IngredientAllows(filter);
+				return IngredientAllows(filter);
 			}
 		}
 
