@@ -67,18 +67,18 @@ namespace StuffFilter {
 			y = (float)qFilter[0];
 			float listingTop = y;
 			Rect r = new Rect(0f, y, viewRect.width, 9999f);
-			Listing_TreeThingFilter listing_TreeThingFilter = new Listing_TreeThingFilter(filter, parentFilter, forceHiddenDefs, forceHiddenFilters, suppressSmallVolumeTags);
-			listing_TreeThingFilter.Begin(r);
-			TreeNode_ThingCategory treeNode_ThingCategory = ThingCategoryNodeDatabase.RootNode;
+			Listing_TreeThingFilter listing = new Listing_TreeThingFilter(filter, parentFilter, forceHiddenDefs, forceHiddenFilters, suppressSmallVolumeTags);
+			listing.Begin(r);
+			TreeNode_ThingCategory rootNode = ThingCategoryNodeDatabase.RootNode;
 			if (parentFilter != null) {
-				treeNode_ThingCategory = parentFilter.DisplayRootCategory;
+				rootNode = parentFilter.DisplayRootCategory;
 			}
-			listing_TreeThingFilter.DoCategoryChildren(treeNode_ThingCategory, 0, openMask, true);
-			listing_TreeThingFilter.End();
+			listing.DoCategoryChildren(rootNode, 0, openMask, true);
+			listing.End();
 			// Height is measured only during the layout pass, when the listing has run in full;
 			// the extra 90 pixels leave room below the last row.
 			if (Event.current.type == EventType.Layout) {
-				viewHeight.SetValue(null, listingTop + listing_TreeThingFilter.CurHeight + 90f);
+				viewHeight.SetValue(null, listingTop + listing.CurHeight + 90f);
 			}
 			Widgets.EndScrollView();
 		}
@@ -129,9 +129,9 @@ namespace StuffFilter {
 				var ahppValue = (FloatRange)allowedHitPointsPercents.GetValue(This);
 				// Example: 37 of 50 hit points gives 0.74, rounded to the hundredth and clamped to
 				// 0..1 before the range test.
-				float num = (float)t.HitPoints / (float)t.MaxHitPoints;
-				num = GenMath.RoundedHundredth(num);
-				if (!ahppValue.IncludesEpsilon(Mathf.Clamp01(num))) {
+				float hitPointsFraction = (float)t.HitPoints / t.MaxHitPoints;
+				hitPointsFraction = GenMath.RoundedHundredth(hitPointsFraction);
+				if (!ahppValue.IncludesEpsilon(Mathf.Clamp01(hitPointsFraction))) {
 					return false;
 				}
 			}
