@@ -37,24 +37,24 @@ namespace StuffFilter {
 		/// target's hidden "this" arrives as the first parameter of an extension method.
 		/// </summary>
 		static bool DoInject() {
-			BindingFlags intern = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-			BindingFlags extern_ = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+			BindingFlags instanceFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			BindingFlags anyFlags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-			// ThingFilter::DoThingFilterConfigWindow
-			MethodInfo src = typeof(ThingFilterUI).GetMethod("DoThingFilterConfigWindow", extern_);
-			MethodInfo dest = typeof(FilterTabMethods).GetMethod("DoThingFilterConfigWindow", extern_);
+			// ThingFilterUI::DoThingFilterConfigWindow
+			MethodInfo src = typeof(ThingFilterUI).GetMethod("DoThingFilterConfigWindow", anyFlags);
+			MethodInfo dest = typeof(FilterTabMethods).GetMethod("DoThingFilterConfigWindow", anyFlags);
 			DoDetour(src, dest);
 
 			// ThingFilter::ExposeData
-			src = typeof(ThingFilter).GetMethod("ExposeData", intern);
+			src = typeof(ThingFilter).GetMethod("ExposeData", instanceFlags);
 			// ExposeData is looked up with instance flags only; the replacement lives in a static
 			// class and is found with the wider flag set.
-			dest = typeof(FilterTabMethods).GetMethod("ExposeData", extern_);
+			dest = typeof(FilterTabMethods).GetMethod("ExposeData", anyFlags);
 			DoDetour(src, dest);
 
 			// ThingFilter::Allows
 			src = typeof(ThingFilter).GetMethod("Allows", new[] { typeof(Thing) });
-			dest = typeof(FilterTabMethods).GetMethod("Allows", extern_);
+			dest = typeof(FilterTabMethods).GetMethod("Allows", anyFlags);
 			DoDetour(src, dest);
 			return true;
 		}
